@@ -1,6 +1,7 @@
 using UnityEngine;
 using System.IO;
 using jalledex.basicIC10Compiler.ObjectsArrays;
+using jalledex.basicIC10Compiler.Compiler;
 using System.Text;
 
 namespace jalledex.basicIC10Compiler.FileControllers

@@ -522,6 +522,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                         //add a reference at the end of each line.
                         newInput.Add(new ReferencedString(_inputCode[i_codeLine], string.Format("{0} #l.{1}", _inputCode[i_codeLine].text, _inputCode[i_codeLine].lineRef)));
                         break;
+                    case StringType.Label:
                     case StringType.Error:
                     case StringType.Comment:
                         //nothing to do for an error or a comment, add it and just continue.

@@ -42,6 +42,7 @@ namespace jalledex.basicIC10Compiler.Compiler
             UNIT_C, // unit of temperation
             UNIT_K, // unit of temperation
             UNIT_PCT, // unit erpesenting a percentage
+            TOKEN, // any other token (value, operator, string...)
 
         }
 
@@ -136,6 +137,10 @@ namespace jalledex.basicIC10Compiler.Compiler
                     }
 
 
+                }
+                else
+                {
+                    currentNode.nodeType = Lexer.NODETYPE.TOKEN;
                 }
 
                 previousNode = currentNode;

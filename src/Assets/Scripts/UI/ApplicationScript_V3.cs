@@ -9,6 +9,7 @@ using UnityEngine.Networking;
 using UnityEngine.UI;
 using jalledex.basicIC10Compiler;
 using jalledex.basicIC10Compiler.Utils;
+using jalledex.basicIC10Compiler.Compiler;
 using InGameTextEditor;
 
 namespace jalledex.basicIC10Compiler.UI {

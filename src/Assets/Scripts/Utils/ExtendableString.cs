@@ -7,7 +7,8 @@ namespace jalledex.basicIC10Compiler.Utils {
             Undefined,
             Code,
             Label,
-            Comment
+            Comment,
+            Error
         }
         
         public enum StringPriority {
@@ -35,6 +36,8 @@ namespace jalledex.basicIC10Compiler.Utils {
 			charRef = _charRef;
 			charLength = _charLength;
 		}
+		public ReferencedString(string _text) : this(_text, StringType.Undefined, StringPriority.Undefined) {}
+		public ReferencedString(string _text, StringType _type, StringPriority _priority) : this(_text, _type, _priority, 0, 0, 0) {}
 		public ReferencedString(ReferencedString _copyFrom) { // copy constructor
 			text = _copyFrom.text;
 			type = _copyFrom.type;

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace jalledex.basicIC10Compiler
+{
+    public class StringScriptableObject : ScriptableObject
+    {
+        public string stringValue;
+    }
+}

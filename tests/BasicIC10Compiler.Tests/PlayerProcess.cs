@@ -1,0 +1,62 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+// The compiler's state is static: one test at a time
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BasicIC10Compiler.Tests
+{
+    // Runs the Player as its users do: arguments, keyboard commands on stdin, the screen on stdout
+    public sealed class PlayerProcess : IDisposable
+    {
+        public readonly string folder = Path.Combine(Path.GetTempPath(), "basic10-" + Guid.NewGuid().ToString("N"));
+        public readonly Dictionary<string, string> environment = new Dictionary<string, string>();
+
+        public PlayerProcess()
+        {
+            Directory.CreateDirectory(folder);
+        }
+
+        public string PathOf(string name)
+        {
+            return Path.Combine(folder, name);
+        }
+
+        public string Write(string name, string content)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(PathOf(name)));
+            File.WriteAllText(PathOf(name), content);
+            return PathOf(name);
+        }
+
+        public string Run(string commands, params string[] args)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            start.ArgumentList.Add(typeof(Player.Program).Assembly.Location);
+            foreach (string arg in args)
+            {
+                start.ArgumentList.Add(arg);
+            }
+            foreach (KeyValuePair<string, string> variable in environment)
+            {
+                start.Environment[variable.Key] = variable.Value;
+            }
+
+            using Process process = Process.Start(start);
+            process.StandardInput.Write(commands);
+            process.StandardInput.Close();
+            var errors = process.StandardError.ReadToEndAsync();
+            string output = process.StandardOutput.ReadToEnd();
+            Assert.True(process.WaitForExit(120000), "the Player did not quit");
+            return output + errors.Result;
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+}
