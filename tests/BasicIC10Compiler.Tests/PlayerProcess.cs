@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 // The compiler's state is static: one test at a time
@@ -52,6 +53,20 @@ namespace BasicIC10Compiler.Tests
             string output = process.StandardOutput.ReadToEnd();
             Assert.True(process.WaitForExit(120000), "the Player did not quit");
             return output + errors.Result;
+        }
+
+        // The screens that 'show' printed, in order
+        public static List<string> Screens(string output)
+        {
+            return output.Split("=== screen at ").Skip(1).Select(screen => screen.Substring(0, screen.IndexOf("=== end of screen ==="))).ToList();
+        }
+
+        // One object on a screen: its name line and the indented lines below it
+        public static string Part(string screen, string name)
+        {
+            List<string> lines = screen.Split('\n').SkipWhile(line => !line.StartsWith(name + ": ")).ToList();
+            Assert.NotEmpty(lines);
+            return string.Join("\n", lines.Take(1).Concat(lines.Skip(1).TakeWhile(line => line.StartsWith(" "))));
         }
 
         public void Dispose()
