@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using InGameTextEditor;
 using jalledex.basicIC10Compiler;
+using jalledex.basicIC10Compiler.FileControllers;
 using jalledex.basicIC10Compiler.UI;
 using UnityEngine;
 using UnityEngine.UI;
@@ -44,6 +45,42 @@ namespace Player
 
             AdjustZoom zoom = app.AddComponent<AdjustZoom>();
             zoom.editors.AddRange(new[] { input, errors, output });
+
+            // The scripts panel, closed off the screen's left edge, and its delete popup
+            GameObject panelObject = new GameObject("ScriptsPanel");
+            RectTransform panelTransform = panelObject.AddComponent<RectTransform>();
+            panelTransform.position = new Vector3(-365f, 0f, 0f);
+            CanvasGroup background = new GameObject("PanelBackground").AddComponent<CanvasGroup>();
+            background.alpha = 0f;
+            background.gameObject.SetActive(false);
+            Button scriptsButton = new GameObject("ScriptsButton").AddComponent<Button>();
+            GameObject scripts = new GameObject("Scripts");
+            Dropdown dropdown = scripts.AddComponent<Dropdown>();
+            FilesLister filesLister = scripts.AddComponent<FilesLister>();
+            Button deleteButton = new GameObject("DeleteButton").AddComponent<Button>();
+            GameObject deletePopup = new GameObject("DeletePopup");
+            DeleteConfirmPopupAndAction popup = deletePopup.AddComponent<DeleteConfirmPopupAndAction>();
+            popup.confirm = new GameObject("ConfirmDelete").AddComponent<Button>();
+            popup.cancel = new GameObject("CancelDelete").AddComponent<Button>();
+            Devices.parents[popup.confirm.gameObject] = deletePopup;
+            Devices.parents[popup.cancel.gameObject] = deletePopup;
+
+            PanelOpenClose panel = panelObject.AddComponent<PanelOpenClose>();
+            panel.speed = 10f;
+            panel.openPositionX = 0f;
+            panel.panel = panelTransform;
+            panel.background = background;
+            panel.filesListerScript = filesLister;
+            panel.inputTextEditor = input;
+            scriptsButton.onClick.AddListener(() => panel.TogglePanel());
+
+            filesLister.scriptsDropdown = dropdown;
+            filesLister.inputTextEditor = input;
+            filesLister.errorsTextEditor = errors;
+            filesLister.applicationScript = script;
+            filesLister.panel = panel;
+            dropdown.onValueChanged.AddListener(filesLister.LoadScript);
+            deleteButton.onClick.AddListener(filesLister.DeleteScript);
         }
     }
 }

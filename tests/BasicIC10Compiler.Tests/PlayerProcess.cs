@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Xunit;
 
 // The compiler's state is static: one test at a time
@@ -35,6 +36,12 @@ namespace BasicIC10Compiler.Tests
 
         public string Run(string commands, params string[] args)
         {
+            return Run(commands, null, "", args);
+        }
+
+        // With a change of the test's own once the first screen is shown, before the next commands
+        public string Run(string commands, Action afterFirstScreen, string nextCommands, params string[] args)
+        {
             ProcessStartInfo start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
             start.ArgumentList.Add(typeof(Player.Program).Assembly.Location);
             foreach (string arg in args)
@@ -47,10 +54,23 @@ namespace BasicIC10Compiler.Tests
             }
 
             using Process process = Process.Start(start);
-            process.StandardInput.Write(commands);
-            process.StandardInput.Close();
             var errors = process.StandardError.ReadToEndAsync();
-            string output = process.StandardOutput.ReadToEnd();
+            process.StandardInput.Write(commands);
+            StringBuilder output = new StringBuilder();
+            if (afterFirstScreen != null)
+            {
+                process.StandardInput.Flush();
+                string line;
+                while ((line = process.StandardOutput.ReadLine()) != null && line != "=== end of screen ===")
+                {
+                    output.Append(line + "\n");
+                }
+                output.Append("=== end of screen ===\n");
+                afterFirstScreen();
+                process.StandardInput.Write(nextCommands);
+            }
+            process.StandardInput.Close();
+            output.Append(process.StandardOutput.ReadToEnd());
             Assert.True(process.WaitForExit(120000), "the Player did not quit");
             return output + errors.Result;
         }

@@ -19,6 +19,8 @@ namespace jalledex.basicIC10Compiler.UI
 
         void Start()
         {
+            confirm.onClick.AddListener(OnClickConfirmDelete);
+            cancel.onClick.AddListener(OnClickCancel);
             if (_Instance == null)
             {
                 _Instance = this;
