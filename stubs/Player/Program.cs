@@ -25,6 +25,8 @@ namespace Player
 
             switch (scene)
             {
+                case "v1": Scenes.BuildV1(); break;
+                case "v2": Scenes.BuildV2(); break;
                 case "v3": Scenes.BuildV3(); break;
                 default:
                     Console.Error.WriteLine("Unknown scene '{0}': v1, v2 or v3.", scene);

@@ -3,11 +3,13 @@
 using System;
 using System.IO;
 using InGameTextEditor;
+using TMPro;
 using jalledex.basicIC10Compiler;
 using jalledex.basicIC10Compiler.FileControllers;
 using jalledex.basicIC10Compiler.UI;
 using UnityEngine;
 using UnityEngine.UI;
+using UnityEngine.UIElements;
 
 namespace Player
 {
@@ -16,6 +18,48 @@ namespace Player
         static TextEditor Editor(string name)
         {
             return new GameObject(name).AddComponent<TextEditor>();
+        }
+
+        // The first window (TextMesh Pro): code in, code out, and the input's line numbers
+        public static void BuildV1()
+        {
+            GameObject app = new GameObject("App");
+            TMP_InputField codeInput = new GameObject("CodeInput").AddComponent<TMP_InputField>();
+            TMP_InputField codeOutput = new GameObject("CodeOutput").AddComponent<TMP_InputField>();
+            TMP_InputField lineNumbers = new GameObject("LineNumbers").AddComponent<TMP_InputField>();
+
+            ApplicationScript script = app.AddComponent<ApplicationScript>();
+            script.codeInput = codeInput;
+            script.codeOutput = codeOutput;
+
+            ShowLinesNumbers numbers = app.AddComponent<ShowLinesNumbers>();
+            numbers.codeInput = codeInput;
+            numbers.lineNumbers = lineNumbers;
+        }
+
+        // The second window (UI Toolkit): input, errors and output fields, each with its line numbers
+        public static void BuildV2()
+        {
+            GameObject app = new GameObject("App");
+            UIDocument document = app.AddComponent<UIDocument>();
+            foreach (string name in new[] { "InputCode", "ErrorCode", "OutputCode" })
+            {
+                VisualElement container = new VisualElement { name = name };
+                container.Add(new Label { name = "LineNumbers" });
+                container.Add(new TextField { name = "CodeDisplay" });
+                if (name == "InputCode")
+                {
+                    container.Add(new Label { name = "CodeHighlights" });
+                }
+                document.rootVisualElement.Add(container);
+
+                ShowLineNumbers_V2 numbers = app.AddComponent<ShowLineNumbers_V2>();
+                numbers.textFieldName = name;
+                numbers.editableField = name == "InputCode";
+            }
+
+            app.AddComponent<ApplicationScript_V2>().AppUIDocument = document;
+            app.AddComponent<KeywordsHighlighter_V2>().textFieldName = "InputCode";
         }
 
         // Today's app: three editors, the result light, the version check, zoom and the scripts panel
