@@ -118,7 +118,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                             else
                             {
                                 // This is a unit.
-                                if (previousNode != null && previousNode.tokenType == Tokenizer.TOKENTYPE.VALUE)
+                                if (previousNode != null && previousNode.tokenType == Tokenizer.TOKENTYPE.VALUE && previousNode.sourceLine == currentNode.sourceLine)
                                 {
                                     // The unit comes after a value, we're okay
                                     currentNode.nodeType = node.Key;
