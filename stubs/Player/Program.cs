@@ -34,12 +34,8 @@ namespace Player
             }
 
             // A command-line compile has no window: the app quits by itself, stdin is not read
-            BlockingCollection<string> commands = new BlockingCollection<string>();
-            if (args.Length > 0 && args[0] == "compile")
-            {
-                commands = null;
-            }
-            else
+            BlockingCollection<string> commands = args.Length > 0 && args[0] == "compile" ? null : new BlockingCollection<string>();
+            if (commands != null)
             {
                 new Thread(() =>
                 {
