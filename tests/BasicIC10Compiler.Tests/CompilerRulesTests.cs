@@ -98,13 +98,15 @@ namespace BasicIC10Compiler.Tests
         [Fact]
         public void WhileAndForLoopsWithAndWithoutStep()
         {
-            string code = Compile.Run("var a = 0\nmain:\nwhile a < 10\na = a + 1\nendwhile\nfor i = 1 to 5\na = a + i\nnext\nfor j = 10 to 0 step -2\na = a - j\nnext\nyield()\ngoto main\n", out string messages, true);
+            string code = Compile.Run("var a = 0\nmain:\nwhile a < 10\na = a + 1\nendwhile\nfor i = 1 to 5\na = a + i\nnext\nfor j = 10 to 0 step -2\na = a - j\nnext\nfor k = a to 0 step a\na = a - k\nnext\nyield()\ngoto main\n", out string messages, true);
 
             Assert.Contains("Lab1_start:\nSLT Var3 uVar_a 10\nBEQZ Var3 Lab1_end\n", code);
             Assert.Contains("J Lab1_start\nLab1_end:\n", code);
             Assert.Contains("MOVE uVar_i 1\nLab4_start:\n", code);
-            Assert.Contains("BEQ uVar_i 5 Lab4_end\nADD uVar_i uVar_i 1\nJ Lab4_start\n", code);
-            Assert.Contains("BEQ uVar_j 0 Lab7_end\nADD uVar_j uVar_j -2\nJ Lab7_start\n", code);
+            // each loop stops once its variable has passed the end, whether or not the step lands on it
+            Assert.Contains("Lab4_continue:\nADD uVar_i uVar_i 1\nBGT uVar_i 5 Lab4_end\nJ Lab4_start\n", code);
+            Assert.Contains("Lab7_continue:\nADD uVar_j uVar_j -2\nBLT uVar_j 0 Lab7_end\nJ Lab7_start\n", code);
+            Assert.Contains("Lab10_continue:\nADD uVar_k uVar_k uVar_a\nSUB Var27 uVar_k 0\nMUL Var27 Var27 uVar_a\nBGT Var27 0 Lab10_end\nJ Lab10_start\n", code);
             Assert.Equal("", messages);
         }
 
@@ -115,6 +117,12 @@ namespace BasicIC10Compiler.Tests
 
             Assert.Contains("MOVE Var3 3\nLab1_start:\nADD sp uVar_arr_offset0 Var3\nPOP uVar_v\nSUB Var3 Var3 1\n", code);
             Assert.Contains("BGT Var3 0 Lab1_start\n", code);
+            Assert.Equal("", messages);
+
+            // with get, the index starts at the last item and item 0 is taken too
+            code = Compile.Run("##Meta:useputgetstackcommands=true\narray arr[3]\nvar s = 0\nmain:\nforeach v in arr\ns = s + v\nnext\nyield()\ngoto main\n", out messages, true);
+            Assert.Contains("MOVE Var3 2\nLab1_start:\n", code);
+            Assert.Contains("BGE Var3 0 Lab1_start\n", code);
             Assert.Equal("", messages);
         }
 
@@ -143,10 +151,14 @@ namespace BasicIC10Compiler.Tests
         [Fact]
         public void AnAliasToAPinGetsTheHeaderAndDeviceReadsAndWritesGetThePropertysCase()
         {
-            string code = Compile.Run("alias lamp d2\nalias lamp d3\nmain:\nlamp.on = 1\nlamp.SETTING = lamp.temperature\nyield()\ngoto main\n", out string messages);
+            string code = Compile.Run("alias lamp d2\nmain:\nlamp.on = 1\nlamp.SETTING = lamp.temperature\nyield()\ngoto main\n", out string messages);
 
             Assert.StartsWith("# Switch on-off and see the pin's names\nalias lamp d2 #l.0\nyield #l.0\nmain:\n", code);
-            Assert.Contains("s d2 On 1 #l.4\nl r0 d2 Temperature #l.5\ns d2 Setting r0 #l.5\n", code);
+            Assert.Contains("s d2 On 1 #l.3\nl r0 d2 Temperature #l.4\ns d2 Setting r0 #l.4\n", code);
+            Assert.Equal("", messages);
+
+            code = Compile.Run("alias lamp d2\nalias lamp d3\nmain:\nlamp.on = 1\nyield()\ngoto main\n", out messages);
+            Assert.Equal("", code);
             Assert.Equal("Line 2: Translator: Function 'alias lamp d3' declare an already declared alias !", messages);
         }
 
@@ -195,12 +207,23 @@ namespace BasicIC10Compiler.Tests
         }
 
         [Fact]
+        public void InrangeAroundZeroComparesTheDistanceWithTheRange()
+        {
+            string code = Compile.Run("alias lamp d0\nvar x = 0\nmain:\nx = lamp.Temperature\nlamp.On = inrange(x, 0, 5)\nyield()\ngoto main\n", out string messages);
+
+            Assert.Contains("l r1 d0 Temperature #l.4\nabs r0 r1 #l.5\nsle r0 r0 5 #l.5\ns d0 On r0 #l.5\n", code);
+            Assert.Equal("", messages);
+        }
+
+        [Fact]
         public void AnUndeclaredVariableOrADuplicateDeclarationIsReported()
         {
             Compile.Run("var a = 0\nmain:\na = a + undeclared\nyield()\ngoto main\n", out string messages);
             Assert.StartsWith("Line 3: Addresser : Incorrect variable name 'undeclared'. It must start by a variable, or IC.\n", messages);
 
-            Compile.Run("var a = 1\nvar a = 2\nmain:\nyield()\ngoto main\n", out messages);
+            // a failed translation gives no code
+            string code = Compile.Run("var a = 1\nvar a = 2\nmain:\nyield()\ngoto main\n", out messages);
+            Assert.Equal("", code);
             Assert.Equal("Line 2: Translator: Variable 'a' has already been declared before !", messages);
         }
     }
@@ -215,6 +238,15 @@ namespace BasicIC10Compiler.Tests
             Assert.Equal("StartAuto:\n# Added automatically by CheckYield\nyield #l.0\nmove r0 1 #l.1\nadd r0 r0 1 #l.2\n# Added automatically by CheckMainLoop\nj StartAuto #l.0", code);
             Assert.Equal("Line 2: Optimizer: No main loop identified. We will force the loop from the begining to end of the code.\n"
                 + "Optimizer: No yield or wait command found in code. It will be automatically added to the main loop at line 0.", messages);
+        }
+
+        [Fact]
+        public void AStackMoveStaysWhenItsRegisterChangedSinceTheLastOne()
+        {
+            string code = Compile.Run("array arr[3]\nvar i = 0\nvar a = 0\nmain:\na = arr[i]\ni = i + 1\narr[i] = a\nyield()\ngoto main\n", out string messages);
+
+            Assert.Contains("main:\nadd sp 7 r1 #l.5\npop r0 #l.5\nadd r1 r1 1 #l.6\nadd sp 6 r1 #l.7\npush r0 #l.7\n", code);
+            Assert.Equal("", messages);
         }
 
         [Fact]

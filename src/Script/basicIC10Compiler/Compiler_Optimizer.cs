@@ -768,7 +768,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                 {
                     if (_lastMoveSpDiff != "")
                     {
-                        if (collapsables.Contains(_sp) && _lastMoveSpDiff == _line[1])
+                        if (collapsables.Contains(_sp.ToUpper()) && _lastMoveSpDiff == _line[1])
                         {
                             _changedState = true;
                             _lastMoveSpDiff = "";

@@ -365,8 +365,6 @@ namespace jalledex.basicIC10Compiler.Compiler
                     string valueToCheck = _node.childs[3].hasValue ? Translator.NormalizeToString(_node.childs[3].decimalValue) : _node.childs[3].allocatedVariable;
                     if (valueToCheck == "") { newKey = _node.childs[3].key; Code_LogWarningFormat(ref newKey, "Translator: Function '{0}' could not identify the value to check !", _node.tokenErrorRef); return false; }
 
-                    IntermediateCodeAdd(new ReferencedString(_node.childs[index].key, string.Format("BEQ {0} {1} {2}", formattedVar, valueToCheck, label_end)), _node.functionScope);
-
                     string valueToIncrement = "1";
                     if (_node.childs.Count == 8){
                         if (!TranslateNodesRecursively(_node.childs[5], _node.functionScope)) return false;
@@ -375,6 +373,15 @@ namespace jalledex.basicIC10Compiler.Compiler
                     }
 
                     IntermediateCodeAdd(new ReferencedString(_node.childs[index].key, string.Format("ADD {0} {0} {1}", formattedVar, valueToIncrement)), _node.functionScope);
+                    if (_node.childs.Count == 8 && !_node.childs[5].hasValue)
+                    {
+                        // the step's sign is only known at run time: leave once (variable - end) * step is above 0
+                        string passedEnd = GetNewAutoVarDeclared();
+                        IntermediateCodeAdd(new ReferencedString(_node.childs[index].key, string.Format("SUB {0} {1} {2}", passedEnd, formattedVar, valueToCheck)), _node.functionScope);
+                        IntermediateCodeAdd(new ReferencedString(_node.childs[index].key, string.Format("MUL {0} {0} {1}", passedEnd, valueToIncrement)), _node.functionScope);
+                        IntermediateCodeAdd(new ReferencedString(_node.childs[index].key, string.Format("BGT {0} 0 {1}", passedEnd, label_end)), _node.functionScope);
+                    }
+                    else IntermediateCodeAdd(new ReferencedString(_node.childs[index].key, string.Format(valueToIncrement.StartsWith("-") ? "BLT {0} {1} {2}" : "BGT {0} {1} {2}", formattedVar, valueToCheck, label_end)), _node.functionScope);
                     IntermediateCodeAdd(new ReferencedString(_node.childs[index].key, string.Format("J {0}", label_start)), _node.functionScope);
                     IntermediateCodeAdd(new ReferencedString(_node.childs[index].key, label_end + ":") { type = ReferencedString.StringType.Label }, _node.functionScope);
                     return true;
@@ -443,7 +450,7 @@ namespace jalledex.basicIC10Compiler.Compiler
 
                     int index = _node.childs.Count - 1;
                     IntermediateCodeAdd(new ReferencedString(_node.childs[index].key, label_continue + ":") { type = ReferencedString.StringType.Label }, _node.functionScope);
-                    IntermediateCodeAdd(new ReferencedString(_node.childs[index].key, string.Format("BGT {0} 0 {1}", foreachArrayIndex, label_start)), _node.functionScope);
+                    IntermediateCodeAdd(new ReferencedString(_node.childs[index].key, string.Format(useLegacyStack ? "BGT {0} 0 {1}" : "BGE {0} 0 {1}", foreachArrayIndex, label_start)), _node.functionScope);
                     IntermediateCodeAdd(new ReferencedString(_node.childs[index].key, label_end + ":") { type = ReferencedString.StringType.Label }, _node.functionScope);
                     return true;
                 }
@@ -1161,6 +1168,15 @@ namespace jalledex.basicIC10Compiler.Compiler
                             && inValue.decimalValue >= target.decimalValue - range.decimalValue
                             ? 1.0m : 0.0m);
                         _node.allocatedVariable = NormalizeToString(_node.decimalValue);
+                        return true;
+                    }
+                    else if (target.hasValue && target.decimalValue == 0.0m)
+                    {
+                        // SAP's range is relative to the target, so a target of zero is checked as abs(inValue) <= range
+                        string result = GetNewAutoVarDeclared();
+                        IntermediateCodeAdd(new ReferencedString(_node.key, string.Format("ABS {0} {1}", result, inValue.hasValue ? NormalizeToString(inValue.decimalValue) : inValue.allocatedVariable)), _node.functionScope);
+                        IntermediateCodeAdd(new ReferencedString(_node.key, string.Format("SLE {0} {0} {1}", result, range.hasValue ? NormalizeToString(range.decimalValue) : range.allocatedVariable)), _node.functionScope);
+                        _node.allocatedVariable = result;
                         return true;
                     }
                     else
@@ -2113,8 +2129,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                 {
                     if (pair.Key.ToLower() == _input.text.Trim().ToLower())
                     {
-                        pair.Value(_input);
-                        return true;
+                        return pair.Value(_input);
                     }
                 }
                 // at this point it can be an unrecognized KEY text - still should try to understand type !
@@ -2123,8 +2138,7 @@ namespace jalledex.basicIC10Compiler.Compiler
             {
                 if (pair.Key.ToLower() == _input.grammarType.ToString().ToLower())
                 {
-                    pair.Value(_input);
-                    return true;
+                    return pair.Value(_input);
                 }
             }
 

@@ -410,8 +410,9 @@ namespace jalledex.basicIC10Compiler.UI {
 								List<ReferencedString> output_NativeTranslator;
 								List<ReferencedString> output_AssemblyState;
 
-								Compiler.Translator.TranslateNodes(rootNode, out output_NativeTranslator);
-								if(intermediateCodeMode) {
+								if(!Compiler.Translator.TranslateNodes(rootNode, out output_NativeTranslator)) {
+									jobError = true;
+								} else if(intermediateCodeMode) {
 									outputCode = output_NativeTranslator.ToStringList();
 								
 								} else {
