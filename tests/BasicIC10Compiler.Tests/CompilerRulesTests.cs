@@ -104,9 +104,9 @@ namespace BasicIC10Compiler.Tests
             Assert.Contains("J Lab1_start\nLab1_end:\n", code);
             Assert.Contains("MOVE uVar_i 1\nLab4_start:\n", code);
             // each loop stops once its variable has passed the end, whether or not the step lands on it
-            Assert.Contains("Lab4_continue:\nADD uVar_i uVar_i 1\nBGT uVar_i 5 Lab4_end\nJ Lab4_start\n", code);
-            Assert.Contains("Lab7_continue:\nADD uVar_j uVar_j -2\nBLT uVar_j 0 Lab7_end\nJ Lab7_start\n", code);
-            Assert.Contains("Lab10_continue:\nADD uVar_k uVar_k uVar_a\nSUB Var27 uVar_k 0\nMUL Var27 Var27 uVar_a\nBGT Var27 0 Lab10_end\nJ Lab10_start\n", code);
+            Assert.Contains("Lab4_continue:\nBEQ uVar_i 5 Lab4_end\nADD uVar_i uVar_i 1\nBGT uVar_i 5 Lab4_end\nJ Lab4_start\n", code);
+            Assert.Contains("Lab7_continue:\nBEQ uVar_j 0 Lab7_end\nADD uVar_j uVar_j -2\nBLT uVar_j 0 Lab7_end\nJ Lab7_start\n", code);
+            Assert.Contains("Lab10_continue:\nBEQ uVar_k 0 Lab10_end\nADD uVar_k uVar_k uVar_a\nSUB Var27 uVar_k 0\nMUL Var27 Var27 uVar_a\nBGT Var27 0 Lab10_end\nJ Lab10_start\n", code);
             Assert.Equal("", messages);
         }
 

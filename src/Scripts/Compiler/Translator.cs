@@ -365,6 +365,8 @@ namespace jalledex.basicIC10Compiler.Compiler
                     string valueToCheck = _node.childs[3].hasValue ? Translator.NormalizeToString(_node.childs[3].decimalValue) : _node.childs[3].allocatedVariable;
                     if (valueToCheck == "") { newKey = _node.childs[3].key; Code_LogWarningFormat(ref newKey, "Translator: Function '{0}' could not identify the value to check !", _node.tokenErrorRef); return false; }
 
+                    IntermediateCodeAdd(new ReferencedString(_node.childs[index].key, string.Format("BEQ {0} {1} {2}", formattedVar, valueToCheck, label_end)), _node.functionScope);
+
                     string valueToIncrement = "1";
                     if (_node.childs.Count == 8){
                         if (!TranslateNodesRecursively(_node.childs[5], _node.functionScope)) return false;
