@@ -981,7 +981,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                 int t;
                 if (int.TryParse(_identifier.slot, out t) == true)
                 {
-                    slotNumericValue = (int)t;
+                    slotNumericValue = t;
                     isSlotNumeric = true;
                 }
             }
@@ -1011,11 +1011,11 @@ namespace jalledex.basicIC10Compiler.Compiler
 
                     if (Translator.useLegacyStack == true)
                     {
-                        CommandsResult.Add(string.Format("MOVE sp {0}_offset{1}", _identifier.destination.varName, ((int)(slotNumericValue + 1)).ToString()));
+                        CommandsResult.Add(string.Format("MOVE sp {0}_offset{1}", _identifier.destination.varName, (slotNumericValue + 1).ToString()));
                     }
                     else
                     {
-                        CommandsResult.Add(string.Format("MOVE_GET {2} {0}_offset{1}", _identifier.destination.varName, ((int)(slotNumericValue)).ToString(), resultVariable));
+                        CommandsResult.Add(string.Format("MOVE_GET {2} {0}_offset{1}", _identifier.destination.varName, slotNumericValue.ToString(), resultVariable));
                     }
                 }
                 else
@@ -1263,7 +1263,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                     int t;
                     if (int.TryParse(_identifier.slot, out t) == true)
                     {
-                        slotNumericValue = (int)t;
+                        slotNumericValue = t;
                         isSlotNumeric = true;
                     }
                 }
@@ -1293,11 +1293,11 @@ namespace jalledex.basicIC10Compiler.Compiler
 
                         if (Translator.useLegacyStack == true)
                         {
-                            CommandsResult.Add(string.Format("MOVE sp {0}_offset{1}", _identifier.destination.varName, ((int)slotNumericValue).ToString()));
+                            CommandsResult.Add(string.Format("MOVE sp {0}_offset{1}", _identifier.destination.varName, slotNumericValue.ToString()));
                         }
                         else
                         {
-                            CommandsResult.Add(string.Format("MOVE_PUT {2} {0}_offset{1}", _identifier.destination.varName, ((int)slotNumericValue).ToString(), resultVariable));
+                            CommandsResult.Add(string.Format("MOVE_PUT {2} {0}_offset{1}", _identifier.destination.varName, slotNumericValue.ToString(), resultVariable));
                         }
                     }
                     else

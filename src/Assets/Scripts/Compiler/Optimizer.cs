@@ -213,7 +213,7 @@ namespace jalledex.basicIC10Compiler.Compiler
 
             for (int _counter = 0; _counter < _inputCode.Count; _counter++)
             {
-                string _text = (string)_inputCode[_counter];
+                string _text = _inputCode[_counter].text;
                 bool _match = false;
                 if (_inputCode[_counter].type == ReferencedString.StringType.Code)
                 { 
@@ -939,7 +939,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                             if (_ravationalisableRegisters.Contains(_line_1[1]) && _line_2[1] == "sp" && _line_3[1] == _line_1[1])
                             {
                                 if (decimal.TryParse(_line_1[2], Translator.NUMBER_STYLE, Translator.NUMBER_CULTURE, out _)
-                                    && int.TryParse(_line_2[2], out int _count))
+                                    && int.TryParse(_line_2[2], out _))
                                 {
                                     _outputCode.Add(new ReferencedString(_inputCode[_counter], string.Format("MOVE sp {0}", _line_2[2])));
                                     _outputCode.Add(new ReferencedString(_inputCode[_counter], string.Format("PUSH {0}", _line_1[2])));

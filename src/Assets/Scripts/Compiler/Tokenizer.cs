@@ -120,7 +120,7 @@ namespace jalledex.basicIC10Compiler.Compiler
         }
 
         //#### Variables
-        static char[] trimmedChars = new char[] { (char)'\r', (char)' ', (char)'\t' };
+        static char[] trimmedChars = new char[] { '\r', ' ', '\t' };
         //#### Regex types
 
         public static List<KeyValuePair<TOKENTYPE, string>> regex_types = new List<KeyValuePair<TOKENTYPE, string>>()
@@ -161,14 +161,14 @@ namespace jalledex.basicIC10Compiler.Compiler
         //#### String separators 
         public static List<char> allStringSeparators = new List<char>()
         {
-                (char)'\'',
-                (char)'´',
-                (char)'’',
-                (char)'"',
-                (char)'\"',
-                (char)'\'',
-                (char)'“',
-                (char)'”'
+                '\'',
+                '´',
+                '’',
+                '"',
+                '\"',
+                '\'',
+                '“',
+                '”'
         };
 
         /// <summary>
@@ -256,7 +256,7 @@ namespace jalledex.basicIC10Compiler.Compiler
 
             foreach (var type in regex_types)
             {
-                endMatch = GetRegexMatchLength((string)_KVP_input.Value, type.Value, tokenErrorRef, _lineNumber, ref _ref);
+                endMatch = GetRegexMatchLength(_KVP_input.Value.text, type.Value, tokenErrorRef, _lineNumber, ref _ref);
 
                 if (endMatch != 0)
                 {
@@ -282,8 +282,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                             {
 
                                 // apply other expression to continue the identifier.
-                                int newMatch = 0;
-                                newMatch = GetRegexMatchLength(substring, EXTENDED_IDENTIFIER, tokenErrorRef, _lineNumber, ref _ref);
+                                int newMatch = GetRegexMatchLength(substring, EXTENDED_IDENTIFIER, tokenErrorRef, _lineNumber, ref _ref);
                       
                                 // if regex failed.
                                 if (newMatch <= 0)
@@ -368,10 +367,9 @@ namespace jalledex.basicIC10Compiler.Compiler
         /// <returns></returns>
         public static int GetRegexMatchLength(string _input, string _regex, string _tokenErrorRef, int _lineNumber, ref ReferencedString _reference)
         {
-            string s1;
+            string remainder;
 
             int length = _input.Length;
-            int length2;
 
             try
             {
@@ -380,22 +378,20 @@ namespace jalledex.basicIC10Compiler.Compiler
                     ErrorMessages.App_LogFormat("Tokenizer: Applying Regex '{0}' to input '{1}' ...", _regex, _tokenErrorRef);
                 }
 
-                s1 = Regex.Replace(_input, _regex, "", RegexOptions.IgnoreCase, timeout);
+                remainder = Regex.Replace(_input, _regex, "", RegexOptions.IgnoreCase, timeout);
             }
             catch (RegexMatchTimeoutException)
             {
                 ErrorMessages.Code_LogWarningFormat(ref _reference, "Tokenizer: Timeout of {2}ms when applying Regex '{0}' to input '{1}'.", _regex, _tokenErrorRef, REGEX_TIMEOUT);
-                s1 = _input;
+                remainder = _input;
             }
             catch (Exception e)
             {
                 ErrorMessages.Code_LogErrorFormat(ref _reference, "Tokenizer: Error when applying Regex '{0}' to input '{1}': {2}", _regex, _tokenErrorRef, e.Message);
-                s1 = _input;
+                remainder = _input;
             }
 
-            length2 = s1.Length;
-
-            return length - length2;
+            return length - remainder.Length;
         }
     }
 }

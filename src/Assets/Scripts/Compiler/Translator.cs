@@ -740,7 +740,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                     if (identifier == null) { Code_LogWarningFormat(ref newKey, "Translator: Function '{0}' must have an alias name !", _node.tokenErrorRef); return false; }
 
                     int index = _node.childs.Count - 1;
-                    string piece = (string)_node.childs[index].key;
+                    string piece = _node.childs[index].key.text;
 
                     string variableName = identifier.key.ToLower().Trim();
                     if (variableName.StartsWith("@")) { newKey = identifier.key; Code_LogWarningFormat(ref newKey, "Translator: Variable '{0}' cannot be declared using '@' ! Only CONST declaration can protect a value.", variableName); return false; }
@@ -784,8 +784,8 @@ namespace jalledex.basicIC10Compiler.Compiler
 
                 if (_node.childs[1].key.text != _node.childs[2].key.text) { Code_LogWarningFormat(ref newKey, "Translator: Function '{0}' cannot be executed !", _node.tokenErrorRef); return false; }
 
-                if ((string)_node.childs[1].key == "+") IntermediateCodeAdd(new ReferencedString(_node.key, string.Format("ADD {0} {0} 1", formattedVar)), _node.functionScope);
-                else if ((string)_node.childs[1].key == "-") IntermediateCodeAdd(new ReferencedString(_node.key, string.Format("SUB {0} {0} 1", formattedVar)), _node.functionScope);
+                if (_node.childs[1].key.text == "+") IntermediateCodeAdd(new ReferencedString(_node.key, string.Format("ADD {0} {0} 1", formattedVar)), _node.functionScope);
+                else if (_node.childs[1].key.text == "-") IntermediateCodeAdd(new ReferencedString(_node.key, string.Format("SUB {0} {0} 1", formattedVar)), _node.functionScope);
                 else { Code_LogWarningFormat(ref newKey, "Translator: Function '{0}' cannot be executed !", _node.tokenErrorRef); return false; }
 
                 return true;
@@ -892,8 +892,7 @@ namespace jalledex.basicIC10Compiler.Compiler
 
                     foreach (ReferencedString line in Addresser.GenerateIdentifierAccess_WRITE(new ReferencedString(_node.key, string.Format("{0}[{1}]", RoutineSPArray, RoutineSPVar_Suffix)), "ra"))
                     {
-                        string lineText = (string)line;
-                        IntermediateCodeAdd(new ReferencedString(_node.key, lineText), _node.functionScope);
+                        IntermediateCodeAdd(new ReferencedString(_node.key, line.text), _node.functionScope);
                     }
                     
                     IntermediateCodeAdd(new ReferencedString(_node.key, string.Format("ADD {0} {0} 1", routineSPVarName)), _node.functionScope);
@@ -902,8 +901,7 @@ namespace jalledex.basicIC10Compiler.Compiler
 
                     foreach (ReferencedString line in Addresser.GenerateIdentifierAccess_READ(new ReferencedString(_node.key, string.Format("{0}[{1}]", RoutineSPArray, RoutineSPVar_Suffix)), out rs_var, out rs_hasValue, out rs_decimalValue))
                     {
-                        string lineText = (string)line;
-                        IntermediateCodeAdd(new ReferencedString(_node.key, lineText), _node.functionScope);
+                        IntermediateCodeAdd(new ReferencedString(_node.key, line.text), _node.functionScope);
                     }
                     IntermediateCodeAdd(new ReferencedString(_node.key, string.Format("MOVE ra {0}", rs_var)), _node.functionScope);
                     return true;
@@ -1550,7 +1548,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                         varName = GetNewAutoVarDeclared();
                     }
 
-                    string operation = (string)_node.childs[1].key;
+                    string operation = _node.childs[1].key.text;
 
                     if (operation == "+")
                     {
@@ -1787,14 +1785,14 @@ namespace jalledex.basicIC10Compiler.Compiler
                 if (_node.childs.Count == 3 && _node.childs[1].grammarType == Parser.GRAMMARTYPE.TOKEN_OPERATOR_PRIO)
                 {
                     valueL = _node.childs[0];
-                    operation_prio = (string)_node.childs[1].key;
+                    operation_prio = _node.childs[1].key.text;
                     valueR = _node.childs[2];
                 }
                 // VALUE OP_PRIO VALUE - OP_NOT_PRIO - VALUE
                 if (_node.childs.Count == 5 && _node.childs[3].grammarType == Parser.GRAMMARTYPE.TOKEN_OPERATOR_PRIO)
                 {
                     valueL = _node.childs[1];
-                    operation_prio = (string)_node.childs[3].key;
+                    operation_prio = _node.childs[3].key.text;
                     valueR = _node.childs[4];
                 }
 
@@ -1980,8 +1978,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                     decimal dVal;
                     foreach (ReferencedString line in Addresser.GenerateIdentifierAccess_READ(_node.childs[0].key, out value, out hVal, out dVal))
                     {
-                        string lineText = (string)line;
-                        IntermediateCodeAdd(new ReferencedString(_node.key, lineText), _node.functionScope);
+                        IntermediateCodeAdd(new ReferencedString(_node.key, line.text), _node.functionScope);
                     }
                     if (hVal) { _node.hasValue = true; _node.decimalValue = dVal; }
                     else _node.allocatedVariable = value;
