@@ -16,7 +16,7 @@ namespace jalledex.basicIC10Compiler.UI
 
 		void Update()
         {
-            bool keyIsPresssed = false;
+            bool keyIsPressed = false;
             // While looks weird on Mac OS when pressing the keyboard "-"
             float savedTextSize = Mathf.RoundToInt(textSize);
 
@@ -27,7 +27,7 @@ namespace jalledex.basicIC10Compiler.UI
                   && !Input.GetKey(KeyCode.AltGr) && !Input.GetKey(KeyCode.RightAlt)
                   )
                 {
-                    keyIsPresssed = true;
+                    keyIsPressed = true;
                 }
             }
             else
@@ -37,12 +37,12 @@ namespace jalledex.basicIC10Compiler.UI
                 {
                     if (!Input.GetKey(KeyCode.AltGr) && !Input.GetKey(KeyCode.RightAlt))
                     {
-                        keyIsPresssed = true;
+                        keyIsPressed = true;
                     }
                 }
             }
 
-            if (keyIsPresssed)
+            if (keyIsPressed)
             {
                 // notes: With TMP, scollY default value = 1 ( for others, delta may be 0.05 )			
                 textSize += (Input.mouseScrollDelta.y * scrollZoomFactor);

@@ -372,9 +372,9 @@ namespace jalledex.basicIC10Compiler.Compiler
                     if (tok.type == TOKEN_TYPE.NAME || i == 0)
                     {
                         string tokenClear = tok.text.ToLower().Trim();
-                        string tokenUnicode = string.Format("uVar_{0}", tokenClear);
+                        string tokenUserVariable = string.Format("uVar_{0}", tokenClear);
 
-                        if (declaredAliases.TryGetValue(tokenUnicode, out string _aliasOf) == true)
+                        if (declaredAliases.TryGetValue(tokenUserVariable, out string _aliasOf) == true)
                         {
                             Identifier result = new Identifier();
 
@@ -425,35 +425,35 @@ namespace jalledex.basicIC10Compiler.Compiler
                             identifier.destination.varName = Translator.ConstantsIdentifiers.GetValue(tokenClear);
                         }
                         
-                        if (Translator.ConstantsIdentifiers.ContainsKey(tokenUnicode) == true)
+                        if (Translator.ConstantsIdentifiers.ContainsKey(tokenUserVariable) == true)
                         {
                             identifier.destination.isSet = true;
                             identifier.destination.isConst = true;
 
-                            if (Translator.ProtectedConstantsIdentifiers.ContainsKey(tokenUnicode) == true)
+                            if (Translator.ProtectedConstantsIdentifiers.ContainsKey(tokenUserVariable) == true)
                             {
-                                identifier.destination.varName = tokenUnicode;
+                                identifier.destination.varName = tokenUserVariable;
                             }
                             else
                             {
-                                identifier.destination.varName = Translator.ConstantsIdentifiers.GetValue(tokenUnicode);
+                                identifier.destination.varName = Translator.ConstantsIdentifiers.GetValue(tokenUserVariable);
                             }
                         }
 
-                        if (Translator.VariablesIdentifiers.Contains(tokenUnicode) == true)
+                        if (Translator.VariablesIdentifiers.Contains(tokenUserVariable) == true)
                         {
                             identifier.destination.isSet = true;
                             identifier.destination.isVar = true;
 
-                            identifier.destination.varName = tokenUnicode;
+                            identifier.destination.varName = tokenUserVariable;
                         }
 
-                        if (Translator.ArrayIdentifiers.ContainsKey(tokenUnicode) == true)
+                        if (Translator.ArrayIdentifiers.ContainsKey(tokenUserVariable) == true)
                         {
                             identifier.destination.isSet = true;
                             identifier.destination.isArray = true;
 
-                            identifier.destination.varName = tokenUnicode;
+                            identifier.destination.varName = tokenUserVariable;
                             identifier.slot = "0";
                         }
 

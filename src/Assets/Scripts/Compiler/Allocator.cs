@@ -200,7 +200,7 @@ namespace jalledex.basicIC10Compiler.Compiler
             var orderedRegistersPerLine = new Dictionary<int, HashSet<string>>();
 
             Dictionary<string, string> registerUsed = new Dictionary<string, string>();
-            int countPaginaged = 0;
+            int countPaginated = 0;
             foreach (var kvp in variableDensitiesOrdered)
             {
                 string register;
@@ -241,7 +241,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                         continue;
                 }
                 // Force paginates (because we found no available immediate register !)
-                register = $"i{countPaginaged++}";
+                register = $"i{countPaginated++}";
                 registerUsed[varName] = register;
 
                 int lastUsedLine = -1;
@@ -319,12 +319,12 @@ namespace jalledex.basicIC10Compiler.Compiler
             {
                 // Reorganise paginated registers
                 validatedLines = new List<ReferencedString>();
-                if (countPaginaged > 0)
+                if (countPaginated > 0)
                 {
                     // Now put/get the recursive registers
                     Translator.ArrayIdentifiers.Add(
                             new ReferencedString("indirect_registers", ReferencedString.StringType.Code, ReferencedString.StringPriority.Critical), 
-                            countPaginaged
+                            countPaginated
                         );
 
                     Dictionary<string, string> registerPaginatedInverseMap = new Dictionary<string, string>();
@@ -448,7 +448,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                                     {
                                         ErrorMessages.Code_LogErrorFormat(ref codeStringStart, "Allocator: Unable to parse '{0}' to get index value !", register);
                                     }
-                                    registerIndex = countPaginaged - registerIndex - 1;
+                                    registerIndex = countPaginated - registerIndex - 1;
 
                                     if (useLegacyStack)
                                     {
@@ -547,7 +547,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                                     {
                                         ErrorMessages.Code_LogErrorFormat(ref codeStringEnd, "Allocator: Unable to parse '{0}' to get index value !", register);
                                     }
-                                    registerIndex = countPaginaged - registerIndex - 1;
+                                    registerIndex = countPaginated - registerIndex - 1;
 
                                     if (useLegacyStack)
                                     {
@@ -647,7 +647,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                                     {
                                         ErrorMessages.Code_LogErrorFormat(ref codeStringEnd, "Allocator: Unable to parse '{0}' to get index value !", register);
                                     }
-                                    registerIndex = countPaginaged - registerIndex - 1;
+                                    registerIndex = countPaginated - registerIndex - 1;
 
                                     if (useLegacyStack)
                                     {

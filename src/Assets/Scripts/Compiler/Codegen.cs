@@ -42,7 +42,7 @@ namespace jalledex.basicIC10Compiler.Compiler
             //Then, add all aliases declarations.
             foreach (KeyValuePair<string, string> aliasDeclaration in Addresser.usedPinAliases)
             {
-                newInput.Add(new ReferencedString(string.Format(string.Format("alias {{0:{0}}} {{1}}", 40), aliasDeclaration.Value, aliasDeclaration.Key), StringType.Code, StringPriority.Helpful));
+                newInput.Add(new ReferencedString(string.Format("alias {0:40} {1}", aliasDeclaration.Value, aliasDeclaration.Key), StringType.Code, StringPriority.Helpful));
             }
             //then, add a yield.
             newInput.Add(new ReferencedString("yield", StringType.Code, StringPriority.Optional));
@@ -391,7 +391,7 @@ namespace jalledex.basicIC10Compiler.Compiler
             //This dictionary's value is the number of arguments this function has.
             List<ReferencedString> newInput = new List<ReferencedString>();
 
-            Dictionary<string, int> hasCompleterSinceArg = new Dictionary<string, int>()
+            Dictionary<string, int> argumentsCount = new Dictionary<string, int>()
             {
                 {"move", 2},
                 {"push", 1},
@@ -409,10 +409,10 @@ namespace jalledex.basicIC10Compiler.Compiler
                     continue;
                 }
                 string function = brutContent[0].Trim().ToLower();
-                if (hasCompleterSinceArg.ContainsKey(function))
+                if (argumentsCount.ContainsKey(function))
                 {
-                    string[] completedContent = new string[hasCompleterSinceArg[function]+1];
-                    for (int i = 0; i < hasCompleterSinceArg[function]+1; i++)
+                    string[] completedContent = new string[argumentsCount[function]+1];
+                    for (int i = 0; i < argumentsCount[function]+1; i++)
                     {
                         completedContent[i] = brutContent[i];
                     }

@@ -36,8 +36,8 @@ namespace jalledex.basicIC10Compiler.Compiler
             _inputCode = RemoveNopOperations(_inputCode);
 
             // Cleaning loop
-            bool _exit = true;
-            while (_exit)
+            bool _codeReduced = true;
+            while (_codeReduced)
             {
                 int _linesCount = _inputCode.Count;
 
@@ -46,7 +46,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                 _inputCode = CollapseVariables(_inputCode);
                 _inputCode = CollapseConditionalBranch(_inputCode);
 
-                _exit = (_linesCount > _inputCode.Count);
+                _codeReduced = (_linesCount > _inputCode.Count);
             }
 
             // Remove variables and allocate their respective registers definitions
@@ -686,7 +686,7 @@ namespace jalledex.basicIC10Compiler.Compiler
             for (int _counter = 0; _counter < _inputCode.Count; _counter++)
             {
                 string[] _line = Translator.SafeSplit(_inputCode[_counter].text, " ");
-                string _sp = _line[0].ToLower().Trim();
+                string _command = _line[0].ToLower().Trim();
                 
                 if (_inputCode[_counter].type == ReferencedString.StringType.Comment) 
                 {
@@ -696,11 +696,11 @@ namespace jalledex.basicIC10Compiler.Compiler
                     _changedState = true;
                     _lastMoveSpDiff = "";
                 }
-                else if (_sp == "pop")
+                else if (_command == "pop")
                 {
                     _spOffset--;
                 }
-                else if (_sp == "push")
+                else if (_command == "push")
                 {
                     _spOffset++;
                 }
@@ -764,11 +764,11 @@ namespace jalledex.basicIC10Compiler.Compiler
                         _lastMoveSpDiff = "";
                     }
                 }
-                else if (_contextKeepingValues.Contains(_sp))
+                else if (_contextKeepingValues.Contains(_command))
                 {
                     if (_lastMoveSpDiff != "")
                     {
-                        if (collapsables.Contains(_sp.ToUpper()) && _lastMoveSpDiff == _line[1])
+                        if (collapsables.Contains(_command.ToUpper()) && _lastMoveSpDiff == _line[1])
                         {
                             _changedState = true;
                             _lastMoveSpDiff = "";
@@ -777,7 +777,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                 }
                 else
                 {
-                    if (LOG_ENABLED) { ErrorMessages.App_LogFormat("Optimizer: Command {0} is considered as context-changer at line {1}.", _sp, _counter); }
+                    if (LOG_ENABLED) { ErrorMessages.App_LogFormat("Optimizer: Command {0} is considered as context-changer at line {1}.", _command, _counter); }
                     _changedState = true;
                     _lastMoveSpDiff = "";
                 }
@@ -915,10 +915,10 @@ namespace jalledex.basicIC10Compiler.Compiler
         /// </summary>
         static List<ReferencedString> CollapseIndirectPushToStack(List<ReferencedString> _inputCode)
         {
-            List<string> _ravationalisableRegisters = new List<string>();
+            List<string> _paginatedRegisters = new List<string>();
             for (int _counter = Allocator.maxImmediateRegisters; _counter < (Allocator.maxImmediateRegisters + Allocator.maxPaginatedRegisters); _counter++)
             {
-                _ravationalisableRegisters.Add("r" + _counter.ToString());
+                _paginatedRegisters.Add("r" + _counter.ToString());
             }
 
             int _linesCount = _inputCode.Count;
@@ -936,7 +936,7 @@ namespace jalledex.basicIC10Compiler.Compiler
 
                         if (_line_1[0] == "MOVE" && _line_2[0] == "MOVE" && _line_3[0] == "PUSH")
                         {
-                            if (_ravationalisableRegisters.Contains(_line_1[1]) && _line_2[1] == "sp" && _line_3[1] == _line_1[1])
+                            if (_paginatedRegisters.Contains(_line_1[1]) && _line_2[1] == "sp" && _line_3[1] == _line_1[1])
                             {
                                 if (decimal.TryParse(_line_1[2], Translator.NUMBER_STYLE, Translator.NUMBER_CULTURE, out _)
                                     && int.TryParse(_line_2[2], out _))
@@ -961,7 +961,7 @@ namespace jalledex.basicIC10Compiler.Compiler
 
                         if (_line_1[0] == "MOVE" && _line_2[0] == "PUSH")
                         {
-                            if (_ravationalisableRegisters.Contains(_line_1[1]) && _line_2[1] == _line_1[1])
+                            if (_paginatedRegisters.Contains(_line_1[1]) && _line_2[1] == _line_1[1])
                             {
                                 if (decimal.TryParse(_line_1[2], Translator.NUMBER_STYLE, Translator.NUMBER_CULTURE, out _))
                                 {

@@ -237,7 +237,7 @@ namespace jalledex.basicIC10Compiler.Compiler
             return globalResult;
         }
 
-        static void TokenizeString(KeyValuePair<List<ProgramNode>, ReferencedString> _KVP_input, int _score, int _lineNumber, ref List<ProgramNode> result, int _charNumber)
+        static void TokenizeString(KeyValuePair<List<ProgramNode>, ReferencedString> _KVP_input, int _tokenPosition, int _lineNumber, ref List<ProgramNode> result, int _charNumber)
         {
             int endMatch;
             string tokenErrorRef;
@@ -305,7 +305,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                     pn.key.charLength = endMatch;
 
                     pn.tokenErrorRef = tokenErrorRef;
-                    pn.tokenPosition = _score;
+                    pn.tokenPosition = _tokenPosition;
 
                     if (type.Key == TOKENTYPE.COMMENT)
                     {
@@ -325,7 +325,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                         return;
                     }
 
-                    TokenizeString(new KeyValuePair<List<ProgramNode>, ReferencedString>(r, newInputSubString), _score + 1, _lineNumber, ref result, _charNumber + endMatch);
+                    TokenizeString(new KeyValuePair<List<ProgramNode>, ReferencedString>(r, newInputSubString), _tokenPosition + 1, _lineNumber, ref result, _charNumber + endMatch);
                     return;
                 }
             }
