@@ -1340,22 +1340,22 @@ namespace jalledex.basicIC10Compiler.Compiler
                         }
 
                         string result = GetNewAutoVarDeclared();
-                        string inRange = GetNewAutoVarDeclared();
-                        bool interpolateAlways1 = (arguments[1].hasValue && arguments[1].decimalValue == 0);
+                        string clampedFactor = GetNewAutoVarDeclared();
+                        bool aIsZero = (arguments[1].hasValue && arguments[1].decimalValue == 0);
 
                         if (arguments[0].hasValue){
                             decimal factor = arguments[0].decimalValue;
                             if (factor > 1.0m) factor = 1.0m;
                             if (factor < 0.0m) factor = 0.0m;
-                            inRange = NormalizeToString(factor);
+                            clampedFactor = NormalizeToString(factor);
                         }else
                         {
-                            IntermediateCodeAdd(new ReferencedString(_node.key, string.Format("MIN {0} {1} 1", inRange, factorValue)), _node.functionScope);
-                            IntermediateCodeAdd(new ReferencedString(_node.key, string.Format("MAX {0} {0} 0", inRange)), _node.functionScope);
+                            IntermediateCodeAdd(new ReferencedString(_node.key, string.Format("MIN {0} {1} 1", clampedFactor, factorValue)), _node.functionScope);
+                            IntermediateCodeAdd(new ReferencedString(_node.key, string.Format("MAX {0} {0} 0", clampedFactor)), _node.functionScope);
                         }
 
-                        if (interpolateAlways1){
-                            IntermediateCodeAdd(new ReferencedString(_node.key, string.Format("MUL {0} {1} {2}", result, bValue, inRange)), _node.functionScope);
+                        if (aIsZero){
+                            IntermediateCodeAdd(new ReferencedString(_node.key, string.Format("MUL {0} {1} {2}", result, bValue, clampedFactor)), _node.functionScope);
                         }else{
                             string subResult = result;
                             if (arguments[1].hasValue && arguments[2].hasValue)
@@ -1367,7 +1367,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                                 IntermediateCodeAdd(new ReferencedString(_node.key, string.Format("SUB {0} {1} {2}", subResult, bValue, aValue)), _node.functionScope);
                             }
 
-                            IntermediateCodeAdd(new ReferencedString(_node.key, string.Format("MUL {0} {1} {2}", result, subResult, inRange)), _node.functionScope);
+                            IntermediateCodeAdd(new ReferencedString(_node.key, string.Format("MUL {0} {1} {2}", result, subResult, clampedFactor)), _node.functionScope);
                             IntermediateCodeAdd(new ReferencedString(_node.key, string.Format("ADD {0} {0} {1}", result, aValue)), _node.functionScope);
                         }
 
