@@ -41,6 +41,16 @@ namespace BasicIC10Compiler.Tests
             Assert.Equal("", messages);
         }
 
+        [Fact]
+        public void ASpilledVariableUsedOnlyAsAPinIsLoadedIntoARegisterFirst()
+        {
+            string code = Compile.Run("##Meta:immediateregisters=2\n##Meta:paginatedregisters=2\nvar p = 0\nvar a = 0\nvar b = 0\nvar c = 0\nmain:\n"
+                + "a = a + b\nb = b + c\nc = c + a\na = ic.pin[p].Setting\np = p + 1\nyield()\ngoto main\n", out string messages);
+
+            Assert.Contains("\n# pop p from stack\npop r3 #l.11\nl r2 dr3 Setting #l.11\n", code);
+            Assert.Equal("", messages);
+        }
+
         static int HighestRegister(string code)
         {
             return Regex.Matches(code, @"\br(\d+)\b").Max(match => int.Parse(match.Groups[1].Value));
@@ -81,6 +91,15 @@ namespace BasicIC10Compiler.Tests
             Assert.DoesNotContain("uVar_b", code);
             Assert.Equal("Line 2: Tokenizer: No match found for input '$ 2' !", messages);
         }
+
+        [Fact]
+        public void ANameThatBeginsWithTrueOrFalseIsOneName()
+        {
+            string code = Compile.Run("var truecount = true\nvar falsey = false\nmain:\ntruecount = falsey\nyield()\ngoto main\n", out string messages, true);
+
+            Assert.Contains("MOVE uVar_truecount 1\nVAR uVar_falsey\nMOVE uVar_falsey 0\nuLab_main:\nMOVE uVar_truecount uVar_falsey\n", code);
+            Assert.Equal("", messages);
+        }
     }
 
     public class ParserTests
@@ -92,6 +111,15 @@ namespace BasicIC10Compiler.Tests
 
             // lines: 0 move, 1 main:, 2 if, 3 then, 4 jump to the end, 5 elseif, 6 then, 7 jump to the end, 8 else, 9 end
             Assert.Contains("main:\nbne r0 1 5 #l.3\nmove r0 10 #l.4\nj 9 #l.3\nbne r0 2 8 #l.5\nmove r0 20 #l.6\nj 9 #l.5\nmove r0 30 #l.8\nyield #l.10", code);
+            Assert.Equal("", messages);
+        }
+
+        [Fact]
+        public void AConstantConditionKeepsTheBodyOfTheFirstBranchThatIsNotZero()
+        {
+            string code = Compile.Run("alias lamp d0\nconst mode = 2\nmain:\nif mode + 1 then\nlamp.On = 1\nendif\nif 1 then\nlamp.On = 2\nelseif mode == 2 then\nlamp.On = 3\nendif\nyield()\ngoto main\n", out string messages);
+
+            Assert.Contains("main:\ns d0 On 1 #l.5\ns d0 On 2 #l.8\nyield #l.12", code);
             Assert.Equal("", messages);
         }
 
@@ -225,6 +253,15 @@ namespace BasicIC10Compiler.Tests
             string code = Compile.Run("var a = 1\nvar a = 2\nmain:\nyield()\ngoto main\n", out messages);
             Assert.Equal("", code);
             Assert.Equal("Line 2: Translator: Variable 'a' has already been declared before !", messages);
+        }
+
+        [Fact]
+        public void AnIdentifierWithAnUnclosedBracketGivesNoCode()
+        {
+            string code = Compile.Run("alias sensor d0\nvar a = 0\nmain:\na = sensor[1\nyield()\ngoto main\n", out string messages);
+
+            Assert.Equal("", code);
+            Assert.StartsWith("Line 4: Addresser : Incorrect number of brackets [ ] in identifier 'sensor[1' !\n", messages);
         }
     }
 

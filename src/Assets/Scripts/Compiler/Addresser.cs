@@ -298,6 +298,12 @@ namespace jalledex.basicIC10Compiler.Compiler
                 lastToken = token;
             }
 
+            // GetNextToken stopped before the end: the identifier has unbalanced brackets
+            if (startIndex < _input.text.Length)
+            {
+                return false;
+            }
+
             if (tokenList.Count == 0)
             {
                 ErrorMessages.Code_LogWarning(ref _input, "Addresser : Empty identifier detected. Check if all the brackets have value or variable in it: '[value]'.");
@@ -355,7 +361,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                     {
                         identifier.isIntValue = true;
                         identifier.isNumericValue = true;
-                        identifier.numericValueResult = i;
+                        identifier.numericValueResult = int.Parse(resultVariable);
                         identifier.resultVariable = resultVariable;
 
                         return true;
@@ -864,7 +870,7 @@ namespace jalledex.basicIC10Compiler.Compiler
 
                     if (length > 0)
                     {
-                        _token = new Token(_phrase.text.Substring(_startIndex, _startIndex + length), TOKEN_TYPE.NAME);
+                        _token = new Token(_phrase.text.Substring(_startIndex, length), TOKEN_TYPE.NAME);
 
                         _startIndex += length;
 

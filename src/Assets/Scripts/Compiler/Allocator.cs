@@ -259,7 +259,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                         string part = lineParts[i];
                         if (part == "" || part.StartsWith("#"))
                             continue;
-                        if (part == varName)
+                        if (part == varName || part == indirectVarName + varName)
                         {
                             if (!orderedRegistersPerLine.ContainsKey(j))
                                 orderedRegistersPerLine[j] = new HashSet<string>();
@@ -611,8 +611,8 @@ namespace jalledex.basicIC10Compiler.Compiler
                                     foreach (var kvp in paginatedMap)
                                     {
                                         if (kvp.Value == "") continue;
-                                        if (kvp.Value != part) continue;
-                                        partsPrev[j] = kvp.Key;
+                                        if (kvp.Value != part && indirectVarName + kvp.Value != part) continue;
+                                        partsPrev[j] = (kvp.Value == part ? "" : "d") + kvp.Key;
                                     }
                                 }
 

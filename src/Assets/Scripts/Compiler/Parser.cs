@@ -645,6 +645,7 @@ namespace jalledex.basicIC10Compiler.Compiler
         public static void PrepareLL1Dictionary()
         {
             LL1_Dico.Clear();
+            LL1_expectedTypes.Clear();
             foreach (KeyValuePair<GRAMMARTYPE,List<List<GRAMMARTYPE>>> kp in grammar_definitions)
             {
                 HashSet<GRAMMARTYPE> hashset = new HashSet<GRAMMARTYPE>();

@@ -140,7 +140,7 @@ namespace jalledex.basicIC10Compiler.Compiler
 
                     bool hasValue = _node.childs[1].hasValue;
                     bool enter_accepted = false;
-                    if (hasValue) enter_accepted = (_node.childs[1].decimalValue == 1.0m); // forced to 0 or 1 by translator
+                    if (hasValue) enter_accepted = (_node.childs[1].decimalValue != 0.0m); // as BEQZ: any value but 0 enters
 
                     if (!hasValue) IntermediateCodeAdd(new ReferencedString(_node.key, "BEQZ " + value_if + " " + label_elseif), _node.functionScope);
 
@@ -179,7 +179,7 @@ namespace jalledex.basicIC10Compiler.Compiler
 
                     bool hasValue = _node.childs[1].hasValue;
                     bool enter_accepted = false;
-                    if (hasValue) enter_accepted = (_node.childs[1].decimalValue == 1.0m); // forced to 0 or 1 by translator
+                    if (hasValue) enter_accepted = (_node.childs[1].decimalValue != 0.0m); // as BEQZ: any value but 0 enters
 
                     if (!hasValue) IntermediateCodeAdd(new ReferencedString(_node.key, "BEQZ " + value_if + " " + label_start), _node.functionScope);
 
@@ -221,7 +221,7 @@ namespace jalledex.basicIC10Compiler.Compiler
 
                     bool hasValue = _node.childs[1].hasValue;
                     bool enter_accepted = false;
-                    if (hasValue) enter_accepted = (_node.childs[1].decimalValue == 1.0m); // forced to 0 or 1 by translator
+                    if (hasValue) enter_accepted = (_node.childs[1].decimalValue != 0.0m); // as BEQZ: any value but 0 enters
 
                     if (!hasValue) IntermediateCodeAdd(new ReferencedString(_node.key, "BEQZ " + value_if + " " + label_elseif), _node.functionScope);
 
@@ -230,7 +230,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                     }
                     if (!hasValue) IntermediateCodeAdd(new ReferencedString(_node.key, "J " + label_end), _node.functionScope);
                     IntermediateCodeAdd(new ReferencedString(_node.childs[4].key, label_elseif + ":") { type = ReferencedString.StringType.Label }, _node.functionScope);
-                    if (!TranslateNodesRecursively(_node.childs[4], _node.functionScope)) return false;
+                    if ((!hasValue || !enter_accepted) && !TranslateNodesRecursively(_node.childs[4], _node.functionScope)) return false;
                     IntermediateCodeAdd(new ReferencedString(_node.childs[5].key, label_end + ":") { type = ReferencedString.StringType.Label }, _node.functionScope);
                     elseifLabels_end.Pop();
                     return true;
@@ -249,7 +249,7 @@ namespace jalledex.basicIC10Compiler.Compiler
 
                     bool hasValue = _node.childs[1].hasValue;
                     bool enter_accepted = false;
-                    if (hasValue) enter_accepted = (_node.childs[1].decimalValue == 1.0m); // forced to 0 or 1 by translator
+                    if (hasValue) enter_accepted = (_node.childs[1].decimalValue != 0.0m); // as BEQZ: any value but 0 enters
 
                     if (!hasValue) IntermediateCodeAdd(new ReferencedString(_node.key, "BEQZ " + value_if + " " + label_end), _node.functionScope);
 
@@ -290,7 +290,7 @@ namespace jalledex.basicIC10Compiler.Compiler
 
                     bool hasValue = _node.childs[1].hasValue;
                     bool enter_accepted = false;
-                    if (hasValue) enter_accepted = (_node.childs[1].decimalValue == 1.0m); // forced to 0 or 1 by translator
+                    if (hasValue) enter_accepted = (_node.childs[1].decimalValue != 0.0m); // as BEQZ: any value but 0 enters
 
                     if (!hasValue) IntermediateCodeAdd(new ReferencedString(_node.key, "BEQZ " + value_to_check + " " + label_end), _node.functionScope);
 
@@ -590,7 +590,7 @@ namespace jalledex.basicIC10Compiler.Compiler
 
                     bool hasValue = _node.childs[1].hasValue;
                     bool enter_accepted = false;
-                    if (hasValue) enter_accepted = (_node.childs[1].decimalValue == 1.0m); // forced to 0 or 1 by translator
+                    if (hasValue) enter_accepted = (_node.childs[1].decimalValue != 0.0m); // as BEQZ: any value but 0 enters
 
                     if (!hasValue) IntermediateCodeAdd(new ReferencedString(_node.key, "BEQZ " + value_if + " " + label_end), _node.functionScope);
 
