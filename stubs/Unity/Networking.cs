@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 
 namespace UnityEngine.Networking
 {
-    public class UnityWebRequest
+    public class UnityWebRequest : IDisposable
     {
         public enum Result
         {
@@ -62,6 +62,11 @@ namespace UnityEngine.Networking
                 operation.isDone = true;
             });
             return operation;
+        }
+
+        // Nothing native to release in this stand-in
+        public void Dispose()
+        {
         }
     }
 

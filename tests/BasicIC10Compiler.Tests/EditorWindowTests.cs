@@ -33,11 +33,16 @@ namespace BasicIC10Compiler.Tests
             player.Write("warned.bas", "var a = 1\na = a + 1\n");
             player.Write("broken.bas", "var a = 5\nif a > then\nendif\n");
             player.Write("blank.bas", "  \n");
+            for (int i = 0; i < 3; i++)
+            {
+                player.Write("note" + i + ".bas", "# note " + i + "\n");
+            }
 
             // the screen every 0.05 s for 2 s while the first program compiles, then once after each paste
             List<string> screens = Screens(player.Run("type Input alias heater d1\ntype Input main:\ntype Input heater.On = 1\ntype Input yield()\n"
                 + "type Input goto main\n" + string.Concat(Enumerable.Repeat("wait 0.05\nshow\n", 40))
-                + "paste Input warned.bas\nwait 2\nshow\npaste Input broken.bas\nwait 2\nshow\npaste Input blank.bas\nwait 2\nshow\n"));
+                + "paste Input warned.bas\nwait 2\nshow\npaste Input broken.bas\nwait 2\nshow\npaste Input blank.bas\nwait 2\nshow\n"
+                + "paste Input note0.bas\nwait 1.5\nshow\npaste Input note1.bas\nwait 1.5\nshow\npaste Input note2.bas\nwait 1.5\nshow\n"));
             Assert.Contains(screens, screen => Part(screen, "Loading") == "Loading: active");
             screens = screens.Skip(39).ToList();
 
@@ -54,6 +59,29 @@ namespace BasicIC10Compiler.Tests
 
             Assert.Equal("Errors: active\n  font size 14\n  | ", Part(screens[3], "Errors"));
             Assert.Equal("Result: inactive\n  colour RGBA(1, 0, 0, 1)", Part(screens[3], "Result"));
+
+            // a program that compiles in well under a millisecond still shows its result
+            foreach (string screen in screens.Skip(4))
+            {
+                Assert.Matches(@"\| Compilation successful :\) great job! \([\d,]+ms\)$", Part(screen, "Errors"));
+                Assert.Equal("Loading: inactive", Part(screen, "Loading"));
+            }
+        }
+
+        [Fact]
+        public void AnEditDuringALongCompileShowsTheNewCodeWithOnlyItsOwnMessages()
+        {
+            using PlayerProcess player = new PlayerProcess();
+            // a program that takes seconds to compile and warns that it has no main loop
+            player.Write("long.bas", string.Concat(Enumerable.Range(0, 100).Select(i => "var v" + i + " = " + i + "\n"))
+                + string.Concat(Enumerable.Range(0, 2000).Select(i => "v" + i % 100 + " = v" + i % 100 + " + v" + (i + 1) % 100 + " * v" + (i + 7) % 100 + "\n")));
+            player.Write("heater.bas", HEATER);
+
+            string screen = Screens(player.Run("paste Input long.bas\nwait 1.6\npaste Input heater.bas\nwait 8\nshow\n"))[0];
+
+            Assert.Contains("| s d1 On 1 #l.3\n  | yield #l.4\n  | j main #l.5", Part(screen, "Output"));
+            Assert.Matches(@"\| Compilation successful :\) great job! \([\d,]+ms\)$", Part(screen, "Errors"));
+            Assert.Equal("Result: active\n  colour RGBA(0, 1, 0, 1)", Part(screen, "Result"));
         }
 
         [Fact]

@@ -265,13 +265,14 @@ namespace jalledex.basicIC10Compiler.UI {
 
 			yield return null; // give a chance to the compiler thread to finish
 
-			// if the compiler thread is running, stop it (send the kill order)
-			if(CompilerThread.jobRunning && CompilerThread.thread != null) {
+			// if the compiler thread is running, stop waiting for it and let it end (a thread cannot be aborted here)
+			if(CompilerThread.thread != null && CompilerThread.thread.IsAlive) {
 				CompilerThread.jobFinalized	= true;
 				CompilerThread.jobRunning	= false;
 				CompilerThread.jobError		= true;
-				CompilerThread.thread.Abort();
 				yield return new WaitForSecondsRealtime(0.5f);
+				while(CompilerThread.thread.IsAlive) { yield return null; }
+				ErrorMessages.ResetMessages(); // its messages are not this compile's
 			}
 
 			// empty/blank input management
@@ -358,7 +359,7 @@ namespace jalledex.basicIC10Compiler.UI {
 		}
 
 		private IEnumerator CheckVersion() {
-			UnityWebRequest www = UnityWebRequest.Get(versionFileURL);
+			using UnityWebRequest www = UnityWebRequest.Get(versionFileURL);
 			yield return www.SendWebRequest();
 
 			if (www.result != UnityWebRequest.Result.Success) {
@@ -426,7 +427,7 @@ namespace jalledex.basicIC10Compiler.UI {
 								jobRunning	= false;
 
 								stopWatch.Stop();
-								executionTime = stopWatch.ElapsedMilliseconds;
+								executionTime = (float)stopWatch.Elapsed.TotalMilliseconds;
 
 								return;
 							}
@@ -438,7 +439,7 @@ namespace jalledex.basicIC10Compiler.UI {
 					jobRunning		= false;
 
 					stopWatch.Stop();
-					executionTime = stopWatch.ElapsedMilliseconds;
+					executionTime = (float)stopWatch.Elapsed.TotalMilliseconds;
 
 				} catch(Exception e) {
 					ErrorMessages.LogError(e.Message);
